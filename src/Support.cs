@@ -107,3 +107,11 @@ internal static class Support {
         } catch (WebException e) { if (e.Response != null) e.Response.Dispose(); throw new Rejected(503); }
     }
 }}
+namespace StudioDeck {
+/// <summary>
+/// Raised by Check and Request with an HTTP-style status that callers read back.
+/// </summary>
+internal sealed class Rejected : Exception {
+    public readonly int Status;
+    public Rejected(int status) : base("Rejected " + status) { Status = status; }
+}}
