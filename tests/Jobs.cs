@@ -18,7 +18,7 @@ public sealed class Jobs : IDisposable {
     Process relay, studio;
 
     static Process Start(string file, string args, string cwd = null) {
-        var info = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = cwd ?? Root };
+        var info = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = cwd ?? Root };
         return Process.Start(info);
     }
     static Process Stub(string name) { var p = Start("python3", "stubs/" + name + ".py"); Thread.Sleep(800); return p; }
@@ -77,9 +77,10 @@ public sealed class Jobs : IDisposable {
 
     static string Browser(string args, out int exit) {
         var p = Start("python3", "stubs/browser.py --state " + args);
-        string output = p.StandardOutput.ReadToEnd(); p.WaitForExit(); exit = p.ExitCode;
+        string output = Output(p); exit = p.ExitCode;
         return output;
     }
+    static string Output(Process p) { string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd(); p.WaitForExit(); return output; }
 
     [Fact]
     public void LinkPairsServesControlAndRefuses() {
@@ -98,7 +99,7 @@ public sealed class Jobs : IDisposable {
             Until(() => link.Approval != "");
             Assert.Equal("", link.Code);
             link.Decide(link.Approval, true);
-            string said = pair.StandardOutput.ReadToEnd(); pair.WaitForExit();
+            string said = Output(pair);
             Assert.Contains("linked as", said);
             Peer peer = link.Linked().Single(); Assert.Equal(0, peer.Until);
             // Remote control reads and sets the chosen units, and the studio programs see it.
@@ -113,12 +114,12 @@ public sealed class Jobs : IDisposable {
             link.Pause(false); Until(() => link.Connected);
             Assert.Equal(0, Browser(state + " state", out exit).Length == 0 ? -1 : exit);
             // Decline: a temporary pairing that is refused adds no peer.
-            link.Generate(); code = link.Code;
+            link.Generate(); code = link.Code; Thread.Sleep(1200); // the next poll announces the new invite
             pair = Start("python3", "stubs/browser.py --state " + Path.Combine(dir, "other.json") + " pair " + code);
             Until(() => link.Approval != "");
             Assert.Throws<Rejected>(() => link.Decide("000000" == link.Approval ? "111111" : "000000", false));
             link.Decide(link.Approval, false);
-            Assert.Contains("refused 403", pair.StandardOutput.ReadToEnd());
+            Assert.Contains("refused 403", Output(pair));
             Assert.Single(link.Linked());
             // Unlink: the browser is refused from then on.
             link.Unlink(peer.Id);
