@@ -224,7 +224,8 @@ namespace StudioDeck
         }
 
         private void Reveal() { Show(); WindowState = FormWindowState.Normal; Activate(); BringToFront(); }
-        private void OpenDeck() { Process.Start(new ProcessStartInfo("https://studio-deck-companion.example/") { UseShellExecute = true }); }
+        // Mono's shell execute never reaches the desktop's URL opener (mono/mono#19836), so there it is called directly.
+        private void OpenDeck() { ProcessStartInfo deck = new ProcessStartInfo("https://studio-deck-companion.example/") { UseShellExecute = true }; try { Process.Start(deck); } catch (System.ComponentModel.Win32Exception) when (Environment.OSVersion.Platform == PlatformID.Unix) { Process.Start("xdg-open", deck.FileName); } }
         private void End() { exiting = true; Close(); }
         /// <summary>
         /// Clearing matching makes the next UpdateView treat a still-pending approval as new and
