@@ -4,6 +4,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Org.BouncyCastle.Asn1.Nist;
 using Org.BouncyCastle.Crypto.Parameters;
@@ -75,6 +76,20 @@ public sealed class Jobs : IDisposable {
         }
     }
 
+    [Fact]
+    public void OpenStudioDeckHandsTheAddressToTheUrlOpener() {
+        string log = Path.Combine(dir, "opened.log");
+        Environment.SetEnvironmentVariable("URL_LOG", log);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        using (var vault = new Vault(dir)) {
+            Type panel = typeof(Vault).Assembly.GetType("StudioDeck.PanelWindow");
+            using (var window = (IDisposable)Activator.CreateInstance(panel, new Link(vault, null, null), null, true, true))
+                panel.GetMethod("OpenDeck", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, null);
+        }
+        Until(() => File.Exists(log));
+        Assert.Equal("https://studio-deck-companion.example/", File.ReadAllText(log).Trim());
+    }
+
     static string Browser(string args, out int exit) {
         var p = Start("python3", "stubs/browser.py --state " + args);
         string output = Output(p); exit = p.ExitCode;
@@ -91,7 +106,7 @@ public sealed class Jobs : IDisposable {
             devices.Choose(true, "a1b2c3d4"); devices.Choose(false, "f1e2d3c4");
             new Thread(link.Run) { IsBackground = true }.Start();
             Until(() => link.Connected);
-            link.Generate(); string code = link.Code;
+            link.Generate(); string code = link.Code; Thread.Sleep(1200); // the next poll announces the invite
             Assert.Equal(20, code.Length); Assert.InRange(link.Seconds, 295, 300);
             Assert.Contains("refused 404", Browser(state + " pair ABCDABCDABCDABCDABCD", out exit));
             // Approve: the browser prints the same match and is remembered.
@@ -114,7 +129,7 @@ public sealed class Jobs : IDisposable {
             link.Pause(false); Until(() => link.Connected);
             Assert.Equal(0, Browser(state + " state", out exit).Length == 0 ? -1 : exit);
             // Decline: a temporary pairing that is refused adds no peer.
-            link.Generate(); code = link.Code; Thread.Sleep(1200); // the next poll announces the new invite
+            link.Generate(); code = link.Code; Thread.Sleep(1200);
             pair = Start("python3", "stubs/browser.py --state " + Path.Combine(dir, "other.json") + " pair " + code);
             Until(() => link.Approval != "");
             Assert.Throws<Rejected>(() => link.Decide("000000" == link.Approval ? "111111" : "000000", false));
