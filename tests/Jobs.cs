@@ -82,9 +82,8 @@ public sealed class Jobs : IDisposable {
         Environment.SetEnvironmentVariable("URL_LOG", log);
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
         using (var vault = new Vault(dir)) {
-            Type panel = typeof(Vault).Assembly.GetType("StudioDeck.PanelWindow");
-            using (var window = (IDisposable)Activator.CreateInstance(panel, new Link(vault, null, null), null, true, true))
-                panel.GetMethod("OpenDeck", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, null);
+            using (var window = new PanelWindow(new Link(vault, null, null), null, true, true))
+                typeof(PanelWindow).GetMethod("OpenDeck", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, null);
         }
         Until(() => File.Exists(log));
         Assert.Equal("https://studio-deck-companion.example/", File.ReadAllText(log).Trim());
