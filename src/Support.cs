@@ -87,11 +87,11 @@ internal static class Support {
     public static string Request(string uri, string method, string raw, int timeout, int max, Dictionary<string, object> headers = null) {
         var req = (HttpWebRequest)WebRequest.Create(uri); req.Proxy = null; req.AllowAutoRedirect = false; req.Method = method; req.Timeout = timeout; req.ReadWriteTimeout = timeout; req.Accept = "application/json"; req.KeepAlive = true; req.ServicePoint.Expect100Continue = false;
         if (headers != null) foreach (var h in headers) req.Headers.Add(h.Key, (string)h.Value);
-        if (raw != null) {
-            var data = Utf8.GetBytes(raw); req.ContentType = "application/json"; req.ContentLength = data.Length;
-            using (Stream w = req.GetRequestStream()) w.Write(data, 0, data.Length);
-        }
         try {
+            if (raw != null) {
+                var data = Utf8.GetBytes(raw); req.ContentType = "application/json"; req.ContentLength = data.Length;
+                using (Stream w = req.GetRequestStream()) w.Write(data, 0, data.Length);
+            }
             using (var res = (HttpWebResponse)req.GetResponse()) {
                 // An unknown length reports -1 and passes here, so the streaming loop below
                 // enforces the cap as well.

@@ -98,6 +98,8 @@ public sealed class Jobs : IDisposable {
 
     [Fact]
     public void LinkPairsServesControlAndRefuses() {
+        // A call with a body to a relay that is not running is refused as 503.
+        Assert.Equal(503, Assert.Throws<Rejected>(() => Support.Request("http://127.0.0.1:39470/station/poll", "POST", "{}", 1500, 100)).Status);
         relay = Stub("relay"); studio = Stub("studio");
         string state = Path.Combine(dir, "browser.json"); int exit;
         using (var vault = new Vault(dir)) {
