@@ -62,16 +62,16 @@ namespace StudioDeck
                         : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "StudioDeck", "Companion");
                     using (Vault vault = new Vault(root))
                     {
-                        // In self-check io stays null; Scan returns at once on null devices, so
-                        // the device lists stay empty.
-                        Devices io = check ? null : new Devices(vault);
-                        Link link = new Link(vault, io, null);
+                        // In self-check devices stays null; Scan returns at once on null
+                        // devices, so the device lists stay empty.
+                        Devices devices = check ? null : new Devices(vault);
+                        Link link = new Link(vault, devices, null);
                         // Run is only started outside self-check; as a background thread it does
                         // not keep the process alive after the window closes.
                         if (!check) new Thread(link.Run) { IsBackground = true }.Start();
                         // hidden and check both receive the self-check flag, so the test window
                         // starts hidden and gets no visible tray icon.
-                        using (PanelWindow window = new PanelWindow(link, io, check, check)) Application.Run(window);
+                        using (PanelWindow window = new PanelWindow(link, devices, check, check)) Application.Run(window);
                     }
                     if (check)
                     {
@@ -130,32 +130,32 @@ namespace StudioDeck
 
         private Label Note(Control parent, string s, int x, int y, int w, int h, float size, Color c, bool bold = false)
         {
-            Label a = new Label { Left = x, Top = y, Width = w, Height = h, Text = s, ForeColor = c,
+            Label label = new Label { Left = x, Top = y, Width = w, Height = h, Text = s, ForeColor = c,
                 Font = new Font("Segoe UI", size, bold ? FontStyle.Bold : FontStyle.Regular),
                 TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true };
-            parent.Controls.Add(a);
-            return a;
+            parent.Controls.Add(label);
+            return label;
         }
 
         private Button Btn(Control parent, string caption, int x, int y, int w, bool accent, Action fn)
         {
-            Button a = new Button { Text = caption, Left = x, Top = y, Width = w, Height = 39,
+            Button button = new Button { Text = caption, Left = x, Top = y, Width = w, Height = 39,
                 BackColor = accent ? Green : Color.FromArgb(49, 53, 60), ForeColor = accent ? Black : White,
                 Font = new Font("Segoe UI", 10, FontStyle.Bold), FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand };
-            a.FlatAppearance.BorderSize = 0;
+            button.FlatAppearance.BorderSize = 0;
             // Every button action runs through Safe, so an exception becomes a warning box and a
             // successful action refreshes the view at once.
-            a.Click += delegate { Safe(fn); };
-            parent.Controls.Add(a);
-            return a;
+            button.Click += delegate { Safe(fn); };
+            parent.Controls.Add(button);
+            return button;
         }
 
         private ComboBox Choice(int x, int y, int w)
         {
-            ComboBox a = new ComboBox { Left = x, Top = y, Width = w, Font = new Font("Segoe UI", 10),
+            ComboBox box = new ComboBox { Left = x, Top = y, Width = w, Font = new Font("Segoe UI", 10),
                 DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, BackColor = PanelColor, ForeColor = White };
-            Controls.Add(a);
-            return a;
+            Controls.Add(box);
+            return box;
         }
 
         /// <summary>
@@ -163,9 +163,9 @@ namespace StudioDeck
         /// </summary>
         private void Safe(Action fn) { try { fn(); UpdateView(); } catch { MessageBox.Show(this, "The change could not be confirmed. Check the connection and try again.", "Studio Deck", MessageBoxButtons.OK, MessageBoxIcon.Warning); } }
 
-        public PanelWindow(Link connection, Devices io, bool hidden, bool check)
+        public PanelWindow(Link link, Devices devices, bool hidden, bool check)
         {
-            link = connection; devices = io;
+            this.link = link; this.devices = devices;
             Text = "Studio Deck Companion"; StartPosition = FormStartPosition.CenterScreen; FormBorderStyle = FormBorderStyle.FixedSingle; MaximizeBox = false;
             BackColor = Black; ForeColor = White; Font = new Font("Segoe UI", 10); ClientSize = new Size(510, 606); AutoScroll = true;
             AutoScaleDimensions = new SizeF(96, 96); AutoScaleMode = AutoScaleMode.Dpi;
@@ -202,15 +202,15 @@ namespace StudioDeck
             Btn(this, "Quit", 375, 506, 113, false, End);
             Note(this, "Close this window to keep running in the system tray.", 21, 555, 462, 34, 9, Gray, false);
             tray = new NotifyIcon { Icon = Icon, Text = "Studio Deck", Visible = !check };
-            ContextMenuStrip m = new ContextMenuStrip();
-            m.Items.Add("Show companion", null, delegate { Reveal(); });
-            m.Items.Add("Open Studio Deck", null, delegate { Safe(OpenDeck); });
-            ToolStripItem tog = m.Items.Add("Pause access", null, delegate { Safe(Toggle); });
+            ContextMenuStrip menu = new ContextMenuStrip();
+            menu.Items.Add("Show companion", null, delegate { Reveal(); });
+            menu.Items.Add("Open Studio Deck", null, delegate { Safe(OpenDeck); });
+            ToolStripItem pauseItem = menu.Items.Add("Pause access", null, delegate { Safe(Toggle); });
             // The caption is set each time the menu opens, because the pause state can change
             // between openings.
-            m.Opening += delegate { tog.Text = link.Paused ? "Resume" : "Pause access"; };
-            m.Items.Add("Quit Studio Deck", null, delegate { End(); });
-            tray.ContextMenuStrip = m; tray.DoubleClick += delegate { Reveal(); };
+            menu.Opening += delegate { pauseItem.Text = link.Paused ? "Resume" : "Pause access"; };
+            menu.Items.Add("Quit Studio Deck", null, delegate { End(); });
+            tray.ContextMenuStrip = menu; tray.DoubleClick += delegate { Reveal(); };
             // A user close only hides the window. A close from End, or for any reason other than
             // the user, stops the timer, removes the tray icon and stops the Link.
             FormClosing += delegate(object sender, FormClosingEventArgs e) { if (!exiting && e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; Hide(); } else { timer.Stop(); tray.Visible = false; tray.Dispose(); link.Stop(); } };
