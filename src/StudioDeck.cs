@@ -289,7 +289,7 @@ namespace StudioDeck
             // selection. The previous selection is then found again by its position in the new
             // array, or set to -1 when it is gone.
             if (linked.Items.Count != peers.Length || !linked.Items.Cast<Peer>().SequenceEqual(peers))
-            { linked.Items.Clear(); linked.Items.AddRange(peers.Cast<object>().ToArray()); linked.SelectedIndex = selectedPeer == null ? -1 : Array.IndexOf(peers, selectedPeer); }
+            { linked.Items.Clear(); linked.Items.AddRange(peers); linked.SelectedIndex = selectedPeer == null ? -1 : Array.IndexOf(peers, selectedPeer); }
             info.Text = peers.Length == 1 ? "1 linked browser" : peers.Length + " linked browsers"; linked.Enabled = peers.Length > 0; remove.Enabled = linked.SelectedIndex >= 0;
             tray.Text = "Studio Deck  |  " + status.Text;
         }
