@@ -1,4 +1,4 @@
-// Tests of each job through the program's own classes, against the stand-ins of stubs/, which the
+// Tests of the companion through its own classes, against the stand-ins of stubs/, which the
 // tests start themselves on the ports that App.config names. Run in one sequence (one collection).
 using System;
 using System.Diagnostics;
@@ -13,7 +13,7 @@ using Org.BouncyCastle.Math;
 using StudioDeck;
 using Xunit;
 
-public sealed class Jobs : IDisposable {
+public sealed class CompanionTests : IDisposable {
     static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
     readonly string dir = Path.Combine(Path.GetTempPath(), "deck-" + Support.NewId());
     Process relay, studio;
